@@ -16,6 +16,20 @@ public struct Hit
     }
 }
 
+// What the rope can run into. RopeWrap implements it over the game's physics, so RopeMath keeps no
+// Unity.
+public interface IObstacles
+{
+    // The first surface along the ray (direction is unit) within distance.
+    bool Raycast(Vector3 origin, Vector3 direction, float distance, out Hit hit);
+
+    // Does anything lie within radius of point.
+    bool Overlaps(Vector3 point, float radius);
+
+    // The height of the ground up to distance below from, or null where there is none.
+    float? GroundBelow(Vector3 from, float distance);
+}
+
 public class RopePath
 {
     // Points the rope bends around, in order from end a to end b.
@@ -90,7 +104,7 @@ public static class RopeMath
         return MathF.Acos(Math.Clamp(Vector3.Dot(u, v) / (l * m), -1f, 1f));
     }
 
-    private static Vector3 Normalized(Vector3 v)
+    internal static Vector3 Normalized(Vector3 v)
     {
         float l = v.Length();
         return l > 1e-6f ? v / l : Vector3.Zero;

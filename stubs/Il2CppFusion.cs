@@ -1,0 +1,4 @@
+// Stand-in for Photon Fusion's Il2Cpp interop: the player a network message came from.
+namespace Il2CppFusion;
+
+public struct PlayerRef { }
