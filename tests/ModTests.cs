@@ -1,7 +1,5 @@
-using System;
 using System.IO;
 using System.Linq;
-using Il2CppFusion;
 using JoofOTHFramework;
 using RealisticWinch;
 using UnityEngine;
