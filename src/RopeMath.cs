@@ -266,8 +266,8 @@ public static class RopeMath
         float low = start, high = 0f;
         for (int i = 0; i < 8; i++)
         {
-            float mid2 = (low + high) * 0.5f;
-            if (Clear(mid2)) low = mid2; else high = mid2;
+            float height = (low + high) * 0.5f;
+            if (Clear(height)) low = height; else high = height;
         }
         normal = Vector3.UnitY;
         point = mid + Vector3.UnitY * (low + Radius);
