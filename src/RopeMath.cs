@@ -389,7 +389,7 @@ public static class RopeMath
                     var sagged = point - Vector3.UnitY * hang;
                     // Keep the rope just above the ground.
                     float? ground = world.GroundBelow(point + Vector3.UnitY * 1.5f, 1.5f + hang + 0.5f);
-                    const float Gap = 0.030000001f;
+                    const float Gap = 0.03f;
                     if (ground.HasValue && ground.Value + Gap > sagged.Y)
                     {
                         sagged.Y = ground.Value + Gap;
