@@ -184,7 +184,7 @@ public static class RopeMath
             var prevFirst = toFirstEnd && hasPrev ? prevA : prev;
             var prevSecond = toSecondEnd && hasPrev ? prevB : next;
             if (!FindWrap(world, prevFirst, prevSecond, prev, next, toFirstEnd, toSecondEnd, out var point, out var normal)
-                || Vector3.DistanceSquared(point, prev) < 0.2f * 0.2f || Vector3.DistanceSquared(point, next) < 0.2f * 0.2f)
+                || Vector3.DistanceSquared(point, prev) < WrapMargin * WrapMargin || Vector3.DistanceSquared(point, next) < WrapMargin * WrapMargin)
             {
                 continue;
             }
